@@ -31,7 +31,7 @@ namespace PsiKeepers {
 			// FormMain
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
 			this.ClientSize = new System.Drawing.Size(665, 493);
 			this.Cursor = System.Windows.Forms.Cursors.Cross;
 			this.DoubleBuffered = true;
