@@ -89,6 +89,7 @@ namespace PsiKeepers
                     int b = MathUtil.Clamp((int)(val * 120), 0, 255);
                     Brush brush = new SolidBrush(Color.FromArgb(r, gg, b));
                     g.FillRectangle(brush, x * BlockSize, y * BlockSize, BlockSize, BlockSize);
+                    brush.Dispose();
                 }
             }
 

@@ -113,6 +113,7 @@ namespace PsiKeepers
                 // throws and the catch keeps the best score at 0.
                 RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\PsiKeepers");
                 string content = (string)key.GetValue("Hiscore");
+                key.Close();
                 m_score_best = Int32.Parse(content);
             }
             catch
@@ -441,6 +442,7 @@ namespace PsiKeepers
                     g.DrawArc(pen, rect, angle, 30.0f);
                     g.DrawArc(pen, rect, angle + 180.0f, 30.0f);
                 }
+                pen.Dispose();
             }
 
             SolidBrush brush = new SolidBrush(Color.White);
@@ -449,6 +451,7 @@ namespace PsiKeepers
                 brush.Color = Color.FromArgb(p.color);
                 g.FillRectangle(brush, p.pos.X - 1, p.pos.Y - 1, 3.0f, 3.0f);
             }
+            brush.Dispose();
 
             foreach (VisualCircle c in m_visual_circles)
             {
@@ -462,6 +465,7 @@ namespace PsiKeepers
                 g.DrawEllipse(pen,
                     c.pos.X - r, c.pos.Y - r,
                     r * 2.0f, r * 2.0f);
+                pen.Dispose();
             }
 
             SolidBrush hud_brush = new SolidBrush(Color.FromArgb((int)(m_score_alpha * 255.0f), 90, 255, 170));
@@ -469,6 +473,7 @@ namespace PsiKeepers
             // hud
             g.DrawString("Score: " + m_score, m_font_score, hud_brush, 10.0f, 10.0f);
             g.DrawString("Best: " + m_score_best, m_font_best, hud_brush, 15.0f, 10.0f + m_font_score.Height);
+            hud_brush.Dispose();
 
             // menu
             if (m_menu_alpha > 0.02f)
@@ -494,6 +499,8 @@ namespace PsiKeepers
                 // on from the text above it.
                 y = (int)(Game.ScreenSize.Y) - ystep * 2;
                 WriteCentered(g, "Press left mouse button to start", brush2, y, m_font_menu); y += ystep;
+                brush1.Dispose();
+                brush2.Dispose();
             }
         }
 
