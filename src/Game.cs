@@ -204,24 +204,22 @@ namespace PsiKeepers
                 {
                     // on PSI activate, find an enemy to take control of
                     Character enemy_to_possess = null;
-                    float enemy_to_possess_sqdist = 0.0f;
+                    float enemy_to_possess_dist = 0.0f;
                     float psi_r = PsiRadius;
 
                     foreach (Character c in m_chars)
                     {
                         if (c.Type == CharacterType.Enemy)
                         {
-                            // Despite the name this is a plain distance, and it is compared
-                            // directly against the 30 px radius.
-                            float sqdist = PointFHelper.DistanceTo(c.Pos, controls.mouse_pos);
-                            if (sqdist > psi_r)
+                            float dist = PointFHelper.DistanceTo(c.Pos, controls.mouse_pos);
+                            if (dist > psi_r)
                                 continue;
                             // Picks the enemy nearest the cursor among those inside the PSI
                             // circle.
-                            if (enemy_to_possess == null || sqdist < enemy_to_possess_sqdist)
+                            if (enemy_to_possess == null || dist < enemy_to_possess_dist)
                             {
                                 enemy_to_possess = c;
-                                enemy_to_possess_sqdist = sqdist;
+                                enemy_to_possess_dist = dist;
                             }
                         }
                     }
