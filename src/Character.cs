@@ -108,7 +108,7 @@ namespace PsiKeepers {
 							if( ei2dist < 0.01f ) {
 								continue;
 							}
-							dir = PointFHelper.AddMul( dir, ei2dir, (float)-50000 / ( ei2dist * ei2dist ) );
+							dir = PointFHelper.AddMul( dir, ei2dir, -50000.0f / ( ei2dist * ei2dist ) );
 						}
 						break;
 					}

@@ -51,7 +51,7 @@ namespace PsiKeepers
                 color = (r << 16) | (g << 8) | b;   // doesn't include alpha
                 // Kept as 0..1 so Draw can multiply it by the fade-out factor before turning it
                 // back into a byte.
-                alpha = (float)(a / 255.0f);
+                alpha = a / 255.0f;
                 pos = _pos;
                 radius = 0.0f;
                 radius_dest = rad;
@@ -178,11 +178,11 @@ namespace PsiKeepers
                         if (m_rand.Next(2) == 0)
                         {
                             pos.X = (float)(m_rand.NextDouble()) * Game.ScreenSize.X;
-                            pos.Y = (float)(m_rand.Next(2)) * Game.ScreenSize.Y;
+                            pos.Y = m_rand.Next(2) * Game.ScreenSize.Y;
                         }
                         else
                         {
-                            pos.X = (float)(m_rand.Next(2)) * Game.ScreenSize.X;
+                            pos.X = m_rand.Next(2) * Game.ScreenSize.X;
                             pos.Y = (float)(m_rand.NextDouble()) * Game.ScreenSize.Y;
                         }
                     }
