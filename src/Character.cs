@@ -172,8 +172,8 @@ namespace PsiKeepers {
 
 			g.FillRectangle( m_brush_torso, -3, -7, 6, 14 );
 			g.FillRectangle( m_brush_head, -1, -2, 6, 4 );
-			g.FillRectangle( m_brush_arms, -( 4 ) + arm_ofs, -( 8 ), 10 + 0, 4 );
-			g.FillRectangle( m_brush_arms, -( 4 ) - arm_ofs, +( 4 ), 10 + 0, 4 );
+			g.FillRectangle( m_brush_arms, -4 + arm_ofs, -8, 10, 4 );
+			g.FillRectangle( m_brush_arms, -4 - arm_ofs, 4, 10, 4 );
 
 			g.ResetTransform();
 		}
