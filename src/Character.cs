@@ -94,21 +94,21 @@ namespace PsiKeepers {
 						}
 
 						// Detract from enemy-enemy positions
-						foreach( Character ei2 in chars ) {
-							if( ei2 == this )
+						foreach( Character other in chars ) {
+							if( other == this )
 								continue;
-							if( ei2.Type != CharacterType.Enemy )
+							if( other.Type != CharacterType.Enemy )
 								continue;
 
-							PointF ei2dir = PointFHelper.Sub( ei2.Pos, Pos );
-							float ei2dist;
-							ei2dir = PointFHelper.UnitOrZeroAndDist( ei2dir, out ei2dist );
+							PointF other_dir = PointFHelper.Sub( other.Pos, Pos );
+							float other_dist;
+							other_dir = PointFHelper.UnitOrZeroAndDist( other_dir, out other_dist );
 							// Coincident enemies give no direction and a zero divisor, so they are
 							// skipped.
-							if( ei2dist < 0.01f ) {
+							if( other_dist < 0.01f ) {
 								continue;
 							}
-							dir = PointFHelper.AddMul( dir, ei2dir, -50000.0f / ( ei2dist * ei2dist ) );
+							dir = PointFHelper.AddMul( dir, other_dir, -50000.0f / ( other_dist * other_dist ) );
 						}
 						break;
 					}
