@@ -32,7 +32,6 @@ namespace PsiKeepers
         SoundPlayer NewPlayer(String fname)
         {
             Assembly _assembly = Assembly.GetExecutingAssembly();
-            var resources = _assembly.GetManifestResourceNames();
             using (Stream stream = _assembly.GetManifestResourceStream("PsiKeepers.Sounds." + fname))
             {
                 SoundPlayer player = new SoundPlayer(stream);
